@@ -262,6 +262,8 @@ public static class Scanner
             // reaches every child before its parent.
             Folder f = folders[i];
             f.DiskBytes += f.Children.Sum(c => c.DiskBytes);
+            // The latest change of anything inside; null for a folder with no files at any depth.
+            f.Modified = f.Files.Select(x => x.Modified).Concat(f.Children.Select(c => c.Modified)).Max();
             f.Children.Sort((a, b) => LargestFirst(a, b));
             f.Files.Sort((a, b) => LargestFirst(a, b));
         }

@@ -5,9 +5,6 @@ using WinPath = System.IO.Path;
 
 namespace StorageDocks;
 
-/// <summary>One top-level software entry, with any titles it groups listed beneath it.</summary>
-record SoftwareItem(string Name, string? Path, long DiskBytes, List<SoftwareItem> Subs);
-
 /// <summary>
 /// Every path comparison here ignores case, matching how Windows resolves file names, so registry,
 /// manifest and scanned paths meet on one key.

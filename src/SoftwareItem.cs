@@ -6,7 +6,7 @@ namespace StorageDocks;
 /// One app: a launcher, or a game library with its games nested inside.
 /// </summary>
 /// <param name="Children">Games inside a library; empty for a single app.</param>
-public sealed record SoftwareItem(string Name, string FullPath, long DiskBytes, List<SoftwareItem> Children)
+public sealed record SoftwareItem(string Name, string? FullPath, long DiskBytes, List<SoftwareItem> Children)
 {
     /// <summary>
     /// What this app takes up on disk.
