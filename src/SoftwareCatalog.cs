@@ -297,6 +297,9 @@ internal static class SoftwareCatalog
 
         // ---- Size the surviving roots after nesting has been resolved.
         var bytes = installs.Values.ToDictionary(i => i.Folder, i => i.Folder.DiskBytes);
+        // File counts are split the same way as the bytes.
+        static long Count(Folder f) => f.Files.Count + f.Children.Sum(Count);
+        var files = installs.Values.ToDictionary(i => i.Folder, i => Count(i.Folder));
 
         // Subtract each retained install from its nearest retained ancestor only;
         // that ancestor's own full size is in turn subtracted further up, which
@@ -309,13 +312,14 @@ internal static class SoftwareCatalog
                     // with A (100) containing B (40) containing C (10), B keeps 40-10=30 and A
                     // keeps 100-40=60, so 60+30+10 still totals 100.
                     bytes[p] -= install.Folder.DiskBytes;
+                    files[p] -= Count(install.Folder);
                     break;
                 }
 
         long Measured(Install i) => bytes[i.Folder];
 
         SoftwareItem Item(Install i) => new(i.Name, i.Folder.FullPath,
-            bytes[i.Folder], []);
+            bytes[i.Folder], []) { Kind = i.Game ? "Game" : "Program", Files = files[i.Folder], Modified = i.Folder.Modified };
 
         // ---- Roll every launcher's games into one grouped unit, the way
         // Steam already sits: an expandable parent with its per-title rows
@@ -336,7 +340,12 @@ internal static class SoftwareCatalog
             // stored inside the client folder are already subtracted from it, so they are not
             // counted twice.
             units.Add(new SoftwareItem(group.Key, client?.Folder.FullPath,
-                group.Sum(Measured), core));
+                group.Sum(Measured), core)
+            {
+                Kind = "Launcher",
+                Files = group.Sum(i => files[i.Folder]),
+                Modified = group.Max(i => i.Folder.Modified),
+            });
         }
 
         // Solo apps and launcher units are ranked together by measured size, with ties broken by
