@@ -44,8 +44,7 @@ internal static class DiskMetadata
 
         // An entry's id only identifies a file together with its volume's serial number; a volume
         // that gives no serial gives its entries no identity.
-        byte[] id = new byte[24];
-        ulong? volume = GetFileInformationByHandleEx(handle, IdInfo, id, (uint)id.Length) ? BitConverter.ToUInt64(id, 0) : null;
+        ulong? volume = Identity(handle, out FileIdentity own) ? own.Volume : null;
 
         for (int infoClass = DirectoryRestartInfo; ; infoClass = DirectoryInfo)
         {

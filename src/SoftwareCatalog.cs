@@ -297,9 +297,10 @@ internal static class SoftwareCatalog
 
         // ---- Size the surviving roots after nesting has been resolved.
         var bytes = installs.Values.ToDictionary(i => i.Folder, i => i.Folder.DiskBytes);
-        // File counts are split the same way as the bytes.
+        // File counts are split the same way as the bytes; each install's full count is taken once.
         static long Count(Folder f) => f.Files.Count + f.Children.Sum(Count);
-        var files = installs.Values.ToDictionary(i => i.Folder, i => Count(i.Folder));
+        var held = installs.Values.ToDictionary(i => i.Folder, i => Count(i.Folder));
+        var files = new Dictionary<Folder, long>(held);
 
         // Subtract each retained install from its nearest retained ancestor only;
         // that ancestor's own full size is in turn subtracted further up, which
@@ -312,7 +313,7 @@ internal static class SoftwareCatalog
                     // with A (100) containing B (40) containing C (10), B keeps 40-10=30 and A
                     // keeps 100-40=60, so 60+30+10 still totals 100.
                     bytes[p] -= install.Folder.DiskBytes;
-                    files[p] -= Count(install.Folder);
+                    files[p] -= held[install.Folder];
                     break;
                 }
 
