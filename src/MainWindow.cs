@@ -231,7 +231,7 @@ public partial class MainWindow : Window
         Status.Text = initial;
         // Status updates are forwarded only while this run is current and not cancelled, so
         // "Cancelling…" is not overwritten by a late worker message.
-        try { await action(source.Token, s => { if (_running == source && !source.IsCancellationRequested) SetStatus(s); }); }
+        try { await action(source.Token, s => Dispatcher.BeginInvoke(() => { if (_running == source && !source.IsCancellationRequested) SetStatus(s); })); }
         catch (OperationCanceledException) { SetStatus("Scan cancelled. The previous result stays available."); }
         catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException or InvalidOperationException) { SetStatus(ex.Message); }
         finally
