@@ -78,11 +78,11 @@ internal static class DiskMetadata
 
     /// <summary>
     /// Opens a file without following a reparse point; the handle is invalid on failure. Without
-    /// write only metadata can be read. With it the handle also reads the contents, which the
-    /// comparison hashes through a FileStream; it never grants writing.
+    /// contents only metadata can be read. With them the handle also reads the contents, which the
+    /// comparison hashes through a FileStream; it never asks for write access.
     /// </summary>
-    public static SafeFileHandle Open(string path, bool write) =>
-        CreateFileW(path, write ? GenericRead : ReadAttributes, ShareAll, 0, OpenExisting, OpenReparsePoint, 0);
+    public static SafeFileHandle Open(string path, bool contents) =>
+        CreateFileW(path, contents ? GenericRead : ReadAttributes, ShareAll, 0, OpenExisting, OpenReparsePoint, 0);
 
     public static bool Describe(SafeFileHandle handle, out Standard info)
     {

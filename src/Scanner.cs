@@ -190,7 +190,7 @@ public static class Scanner
                         if (!identity.HasValue ||
                             (standardAllocation == 0 && size > 0 && size <= 1024 && !attributes.HasFlag(FileAttributes.SparseFile)))
                         {
-                            using SafeFileHandle handle = DiskMetadata.Open(full, write: false);
+                            using SafeFileHandle handle = DiskMetadata.Open(full, contents: false);
                             if (handle.IsInvalid || !DiskMetadata.Describe(handle, out DiskMetadata.Standard info)) { skipped++; continue; }
                             long exact = info.Length, onDisk = info.Allocation;
                             links = info.Links;
@@ -381,7 +381,7 @@ public static class Scanner
                     // offline is skipped rather than read through or downloaded.
                     if ((File.GetAttributes(file.FullPath) & (FileAttributes.ReparsePoint | FileAttributes.Offline)) != 0) { skipped++; continue; }
 
-                    using SafeFileHandle handle = DiskMetadata.Open(file.FullPath, write: true);
+                    using SafeFileHandle handle = DiskMetadata.Open(file.FullPath, contents: true);
                     // The file must still match the scan in length, link count (when one was
                     // recorded), modified time and identity; anything else is skipped rather than
                     // hashed as a stale copy.
