@@ -3,11 +3,10 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Wpf = System.Windows.Controls.Canvas;
 
 namespace StorageDocks;
 
-public sealed class SpaceMap : Wpf
+public sealed class SpaceMap : Canvas
 {
     Folder? _folder;
     bool _scheduled;
@@ -47,7 +46,7 @@ public sealed class SpaceMap : Wpf
                 return;
             if (_folder.DiskBytes == 0)
             {
-                Children.Add(new System.Windows.Controls.TextBlock { Text = "No allocated space in this folder.", Margin = new Thickness(12) });
+                Children.Add(new TextBlock { Text = "No allocated space in this folder.", Margin = new Thickness(12) });
                 return;
             }
             DrawFolder(_folder, new Rect(0, 0, ActualWidth, ActualHeight), 0);
@@ -145,7 +144,7 @@ public sealed class SpaceMap : Wpf
 
     static Brush Paint(string hex)
     {
-        var brush = (SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFromString(hex)!;
+        var brush = (SolidColorBrush)new BrushConverter().ConvertFromString(hex)!;
         brush.Freeze();
         return brush;
     }
@@ -166,7 +165,7 @@ public sealed class SpaceMap : Wpf
         string size = Display.Bytes(tile.Bytes);
         string share = $"{(double)tile.Bytes / parent.DiskBytes:P0}";
         string action = tile.Entry switch { Folder => "Explore folder", ScannedFile => "Show in Explorer", _ => "Show folder list" };
-        var label = new System.Windows.Controls.TextBlock
+        var label = new TextBlock
         {
             Text = tile.Entry is Folder ? tile.Name + "  ›" : tile.Name,
             Foreground = Brushes.White,
@@ -174,7 +173,7 @@ public sealed class SpaceMap : Wpf
             FontSize = width >= 190 && height >= 70 ? 17 : 12,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        var content = new System.Windows.Controls.StackPanel { ClipToBounds = true };
+        var content = new StackPanel { ClipToBounds = true };
         if (width > 34 && height > 19)
             content.Children.Add(label);
         // Nested folder tiles fold the size into the label so it fits the 33px strip above their
@@ -186,7 +185,7 @@ public sealed class SpaceMap : Wpf
         }
         else if (width > 52 && height > 45)
         {
-            content.Children.Add(new System.Windows.Controls.TextBlock
+            content.Children.Add(new TextBlock
             {
                 Text = width >= 115 ? size + "  ·  " + share : size,
                 Foreground = Brushes.White,
@@ -194,16 +193,16 @@ public sealed class SpaceMap : Wpf
                 TextTrimming = TextTrimming.CharacterEllipsis
             });
         }
-        var button = new System.Windows.Controls.Button
+        var button = new Button
         {
             Tag = tile.Entry,
             Width = width,
             Height = height,
-            Padding = width > 60 && height > 32 ? new System.Windows.Thickness(8, 5, 6, 3) : new System.Windows.Thickness(2, 0, 1, 0),
+            Padding = width > 60 && height > 32 ? new Thickness(8, 5, 6, 3) : new Thickness(2, 0, 1, 0),
             Background = Paint(subFolder ? depth % 2 == 0 ? "#204C4D" : "#346264" : ColorFor(kind)),
             Content = content,
             VerticalContentAlignment = VerticalAlignment.Top,
-            HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
             ToolTip = $"{tile.Entry?.FullPath ?? parent.FullPath}\n{kind}   ·   {size}   ·   {share}\n{action}"
         };
         System.Windows.Automation.AutomationProperties.SetName(button, $"{tile.Name}, {size}, {action}");
@@ -216,8 +215,8 @@ public sealed class SpaceMap : Wpf
             else
                 ShowList?.Invoke(parent);
         };
-        Wpf.SetLeft(button, bounds.X + 1);
-        Wpf.SetTop(button, bounds.Y + 1);
+        Canvas.SetLeft(button, bounds.X + 1);
+        Canvas.SetTop(button, bounds.Y + 1);
         Children.Add(button);
         if (subFolder)
         {
@@ -226,8 +225,8 @@ public sealed class SpaceMap : Wpf
             var inner = new Rect(bounds.X + 5, bounds.Y + stripHeight, width - 8, height - stripHeight - 4);
             // With hit testing off, clicks on the backdrop reach the folder's button underneath.
             var border = new Border { Width = inner.Width, Height = inner.Height, Background = Paint("#9FC5BB"), IsHitTestVisible = false };
-            Wpf.SetLeft(border, inner.X);
-            Wpf.SetTop(border, inner.Y);
+            Canvas.SetLeft(border, inner.X);
+            Canvas.SetTop(border, inner.Y);
             Children.Add(border);
             DrawFolder((Folder)tile.Entry!, inner, depth + 1);
         }
