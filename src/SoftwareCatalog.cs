@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using Microsoft.Win32;
-using WinPath = System.IO.Path;
 
 namespace StorageDocks;
 
@@ -33,10 +32,10 @@ internal static class SoftwareCatalog
             path = Environment.ExpandEnvironmentVariables(path.Trim().Trim('"'));
             // Relative paths are dropped before GetFullPath, which would otherwise resolve them
             // against the process's current directory.
-            if (!WinPath.IsPathFullyQualified(path)) return;
+            if (!Path.IsPathFullyQualified(path)) return;
             // Stripping the trailing separator lets "D:\Games\X\" hit the index key "D:\Games\X".
             // A volume root keeps its separator and is refused by IsSharedRoot.
-            try { path = WinPath.TrimEndingDirectorySeparator(WinPath.GetFullPath(path)); }
+            try { path = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)); }
             catch (Exception e) when (e is ArgumentException or IOException or NotSupportedException) { return; }
             // Only folders already in the scanned tree can become installs. Shared roots are
             // refused because one of them would absorb every program beneath it.
@@ -65,7 +64,7 @@ internal static class SoftwareCatalog
             var display = k.GetValue("DisplayName") as string;
             if (string.IsNullOrWhiteSpace(display)) return;
             // Hidden components and sub-entries belong to their product's own entry.
-            if (k.GetValue("SystemComponent") is int one && one == 1
+            if (k.GetValue("SystemComponent") is 1
                 || k.GetValue("ParentKeyName") is not null) return;
             var location = k.GetValue("InstallLocation") as string;
             if (string.IsNullOrWhiteSpace(location))
@@ -83,9 +82,9 @@ internal static class SoftwareCatalog
                     // Only a fully qualified executable points into the install;
                     // MSI advertisements yield a cached icon path instead.
                     if (!icon.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
-                        || !WinPath.IsPathFullyQualified(icon)) return;
+                        || !Path.IsPathFullyQualified(icon)) return;
                     // The executable's folder stands in for the install location.
-                    location = WinPath.GetDirectoryName(icon);
+                    location = Path.GetDirectoryName(icon);
                 }
             }
 
@@ -120,7 +119,7 @@ internal static class SoftwareCatalog
                 ReadKeys(@"SOFTWARE\Ubisoft\Launcher\Installs", k
                     => Add(null, k.GetValue("InstallDir") as string, "Ubisoft Connect", true));
                 foreach (var key in new[] { @"SOFTWARE\EA Games", @"SOFTWARE\Electronic Arts\EA Games" })
-                    ReadKeys(key, k => Add(WinPath.GetFileName(k.Name),
+                    ReadKeys(key, k => Add(Path.GetFileName(k.Name),
                         k.GetValue("Install Dir") as string, "EA", true));
 
                 /// <summary>Reads one catalog folder per subkey; a subkey vanishing mid-enumeration under concurrent uninstall/install activity costs only that one child.</summary>
@@ -145,9 +144,9 @@ internal static class SoftwareCatalog
             }
 
         // ---- Paths: only the unambiguous shapes left behind by known launchers.
-        var scanRoots = new HashSet<string>(Paths)
+        var manifestFolders = new HashSet<string>(Paths)
         {
-            WinPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Epic", "EpicGamesLauncher", "Data", "Manifests"),
         };
 
@@ -184,7 +183,7 @@ internal static class SoftwareCatalog
             // Any manifests folder found during the scan is read as well; the case-insensitive set
             // stops the ProgramData default from being read twice.
             if (folder.FullPath.EndsWith(@"\EpicGamesLauncher\Data\Manifests", StringComparison.OrdinalIgnoreCase))
-                scanRoots.Add(folder.FullPath);
+                manifestFolders.Add(folder.FullPath);
 
             // EA has no uninstall key, but every app it delivers keeps the
             // downloader that installed it: the parent of __Installer.
@@ -220,7 +219,7 @@ internal static class SoftwareCatalog
         }
 
         // ---- Epic game entries: one manifest record per installed title.
-        foreach (var root in scanRoots)
+        foreach (var root in manifestFolders)
         {
             if (!Directory.Exists(root)) continue;
             try
@@ -332,7 +331,7 @@ internal static class SoftwareCatalog
         {
             // The titles, largest first; the launcher's own client, when found,
             // gives the unit its path.
-            var core = group.Where(i => i.Game).Select(Item).OrderByDescending(s => s.DiskBytes)
+            var games = group.Where(i => i.Game).Select(Item).OrderByDescending(s => s.DiskBytes)
                 .ThenBy(s => s.Name).ToList();
             // Only the first non-game entry gives the unit its path, but every non-game entry
             // still counts toward the total.
@@ -341,7 +340,7 @@ internal static class SoftwareCatalog
             // stored inside the client folder are already subtracted from it, so they are not
             // counted twice.
             units.Add(new SoftwareItem(group.Key, client?.Folder.FullPath,
-                group.Sum(Measured), core)
+                group.Sum(Measured), games)
             {
                 Kind = "Launcher",
                 Files = group.Sum(i => files[i.Folder]),
