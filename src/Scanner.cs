@@ -24,7 +24,6 @@ public sealed record ScanPreview(Folder Root, int Paths);
 /// </summary>
 sealed class PreviewBuilder(Folder root)
 {
-    private Folder root = root;
     private readonly PriorityQueue<Entry, long> _largest = new();
     private Folder? _branch;
     private long _branchBytes;
@@ -105,12 +104,12 @@ public static class Scanner
         // The root is checked here and fails loudly, while folders found later are only counted as
         // skipped.
         if (!rootAttributes.HasFlag(FileAttributes.Directory) ||
-            (rootAttributes & (FileAttributes.ReparsePoint | FileAttributes.Offline)) != 0)
+            (rootAttributes & Excluded) != 0)
             throw new IOException("Choose a local folder or drive that is available offline.");
 
         PreviewBuilder? partial = preview == null ? null : new(root);
 
-        Stack<(Folder Folder, Folder? Nearestsoftware)> pending = [];
+        Stack<(Folder Folder, Folder? Branch)> pending = [];
         List<Folder> folders = [];
         List<ScannedFile> files = [];
         // Hard links mean one block set under several names; only distinct
@@ -124,7 +123,7 @@ public static class Scanner
         pending.Push((root, null));
         while (pending.TryPop(out var item))
         {
-            partial?.Enter(item.Nearestsoftware);
+            partial?.Enter(item.Branch);
             cancel.ThrowIfCancellationRequested();
             folders.Add(item.Folder);
 
@@ -132,7 +131,7 @@ public static class Scanner
             {
                 // The folder itself is checked again before it is listed:
                 // reparse points and offline folders are never followed.
-                if ((File.GetAttributes(item.Folder.FullPath) & (FileAttributes.ReparsePoint | FileAttributes.Offline)) != 0)
+                if ((File.GetAttributes(item.Folder.FullPath) & Excluded) != 0)
                 {
                     // A folder that is skipped stays in the list with nothing counted in it.
                     skipped++;
@@ -158,7 +157,7 @@ public static class Scanner
                     try
                     {
                         FileAttributes attributes = entry.Attributes;
-                        if ((attributes & (FileAttributes.ReparsePoint | FileAttributes.Offline)) != 0)
+                        if ((attributes & Excluded) != 0)
                         {
                             skipped++;
                             continue;
@@ -173,7 +172,7 @@ public static class Scanner
                             // Folders directly under the root start their own branch and deeper
                             // folders inherit it, so the preview always groups by the root's
                             // top-level folders.
-                            pending.Push((sub, item.Nearestsoftware ?? sub));
+                            pending.Push((sub, item.Branch ?? sub));
                             continue;
                         }
 
@@ -192,10 +191,9 @@ public static class Scanner
                         {
                             using SafeFileHandle handle = DiskMetadata.Open(full, contents: false);
                             if (handle.IsInvalid || !DiskMetadata.Describe(handle, out DiskMetadata.Standard info)) { skipped++; continue; }
-                            long exact = info.Length, onDisk = info.Allocation;
                             links = info.Links;
-                            standardAllocation = onDisk;
-                            size = exact;
+                            standardAllocation = info.Allocation;
+                            size = info.Length;
                             // A single-link file without an identity stays without one and is
                             // never matched as an alias.
                             if (info.Links > 1 && identity == null)
@@ -264,11 +262,11 @@ public static class Scanner
             f.DiskBytes += f.Children.Sum(c => c.DiskBytes);
             // The latest change of anything inside; null for a folder with no files at any depth.
             f.Modified = f.Files.Select(x => x.Modified).Concat(f.Children.Select(c => c.Modified)).Max();
-            f.Children.Sort((a, b) => LargestFirst(a, b));
-            f.Files.Sort((a, b) => LargestFirst(a, b));
+            f.Children.Sort(LargestFirst);
+            f.Files.Sort(LargestFirst);
         }
 
-        files.Sort((a, b) => LargestFirst(a, b));
+        files.Sort(LargestFirst);
 
         List<Game> games = [];
         DirectoryInfo? library = new(root.FullPath);
@@ -336,13 +334,13 @@ public static class Scanner
         List<SoftwareItem> software = SoftwareCatalog.Measure(folders, games, cancel);
 
         // Every database file found, whatever its size, largest first.
-        List<ScannedFile> projects = folders
+        List<ScannedFile> databases = folders
             .SelectMany(f => f.Files)
             .Where(f => f.DatabaseFormat != null)
             .OrderByDescending(f => f.DiskBytes).ThenBy(f => f.FullPath, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-        return new Scan(root, files, software, projects, kinds, fileCount, skipped);
+        return new Scan(root, files, software, databases, kinds, fileCount, skipped);
     }
 
     private static int LargestFirst(Entry a, Entry b)
@@ -379,7 +377,7 @@ public static class Scanner
                     // The comparison opens files again, possibly minutes after the
                     // scan: anything that has since become a reparse point or gone
                     // offline is skipped rather than read through or downloaded.
-                    if ((File.GetAttributes(file.FullPath) & (FileAttributes.ReparsePoint | FileAttributes.Offline)) != 0) { skipped++; continue; }
+                    if ((File.GetAttributes(file.FullPath) & Excluded) != 0) { skipped++; continue; }
 
                     using SafeFileHandle handle = DiskMetadata.Open(file.FullPath, contents: true);
                     // The file must still match the scan in length, link count (when one was
