@@ -104,10 +104,10 @@ internal static class ExplorerMenu
             if (context.GetCommandString(id, 0x4, 0, verb, (uint)verb.Capacity) == 0 &&
                 verb.ToString().Equals("rename", StringComparison.OrdinalIgnoreCase))
             {
-                SHGetNameFromIDList(pidl, EditingName, out var basePointer);
+                SHGetNameFromIDList(pidl, EditingName, out var namePointer);
                 string oldName;
-                try { oldName = Marshal.PtrToStringUni(basePointer)!; }
-                finally { Marshal.FreeCoTaskMem(basePointer); }
+                try { oldName = Marshal.PtrToStringUni(namePointer)!; }
+                finally { Marshal.FreeCoTaskMem(namePointer); }
                 RenameDialog dialog = new RenameDialog(oldName) { Owner = window };
                 // Cancelling or keeping the same name renames nothing and reports no action.
                 if (dialog.ShowDialog() != true || dialog.NewName == oldName)

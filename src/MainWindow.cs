@@ -335,7 +335,7 @@ public partial class MainWindow : Window
         // A launcher with games toggles instead of revealing. A software row without a path does
         // nothing.
         if (item is SoftwareRow { HasGames: true } launcher) ToggleSoftware(launcher);
-        else if (item is SoftwareRow level && level.Item.FullPath is { } path) Reveal(path);
+        else if (item is SoftwareRow software && software.Item.FullPath is { } path) Reveal(path);
     }
 
     private void OpenCopyPath(object sender, MouseButtonEventArgs e)
@@ -353,7 +353,7 @@ public partial class MainWindow : Window
         {
             if (hit is DataGridRow { Item: Entry entry } row) return (row, entry.FullPath);
             // A software row without a path ends the search instead of matching an outer element.
-            if (hit is DataGridRow { Item: SoftwareRow level } levelRow) return level.Item.FullPath is { } levelPath ? (levelRow, levelPath) : null;
+            if (hit is DataGridRow { Item: SoftwareRow software } softwareRow) return software.Item.FullPath is { } softwarePath ? (softwareRow, softwarePath) : null;
             if (hit is TreeViewItem { Header: Folder folder } tree) return (tree, folder.FullPath);
             if (hit is ListBoxItem { Content: CopyPath copy } copyRow) return (copyRow, copy.FullPath);
             if (hit is Button { Tag: Entry result } button) return (button, result.FullPath);
